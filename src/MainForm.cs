@@ -107,4 +107,205 @@ namespace MSFS2024_VIP
             _statusLabel.Text = text ?? "";
         }
     }
+
+    /// <summary>
+    /// The tablet window: artwork, the menu, telemetry and settings pages, the picture buttons
+    /// that switch them and start the scenario, and the simulator feed.
+    /// </summary>
+    public class MainForm : Form
+    {
+        private const int SimRetryTicks = 5;
+
+        private readonly TelemetryControl _telemetry;
+        private readonly MainMenuControl _menu;
+        private readonly SettingsControl _settings;
+        private readonly RealSimConnect _sim = new RealSimConnect();
+        private readonly System.Windows.Forms.Timer _simTimer;
+        private readonly ToolTip _toolTip = new ToolTip();
+        private FloatingPanel? _panel;
+        private int _ticksUntilRetry;
+        private string _aircraftKey = "";
+
+        public MainForm()
+        {
+            Text = "Рейс Плюс";
+            FormBorderStyle = FormBorderStyle.FixedSingle;
+            MaximizeBox = false;
+            StartPosition = FormStartPosition.CenterScreen;
+            ClientSize = new Size(333, 640);
+            BackgroundImage = AppAssetService.LoadPngImage("Titl1.png");
+            BackgroundImageLayout = ImageLayout.None;
+            Icon = AppAssetService.LoadIcon("app.ico") ?? Icon;
+
+            _telemetry = new TelemetryControl { Location = new Point(8, 137) };
+            _menu = new MainMenuControl { Location = new Point(0, 174), Size = new Size(333, 404) };
+            _settings = new SettingsControl { Location = new Point((333 - 302) / 2, 137) };
+            _settings.LicenseRequested += () => new LicenseForm().ShowDialog(this);
+            Controls.Add(_telemetry);
+            Controls.Add(_menu);
+            Controls.Add(_settings);
+
+            AddPageButton("btnMenu", "Меню", 14, () => ShowPage(_menu));
+            AddPageButton("btnTelemetry", "Телеметрия", 92, () => ShowPage(_telemetry));
+            AddPageButton("btnSettings", "Настройки", 170, () => ShowPage(_settings));
+            AddPageButton("btnStart", "Начать сценарий", 248, StartScenario);
+            ShowPage(_menu);
+
+            if (Program.PhaseManager != null)
+                Program.PhaseManager.PhaseChanged += OnPhaseChanged;
+
+            _sim.DataReceived += OnAircraftData;
+            _sim.Disconnected += OnSimDisconnected;
+            _simTimer = new System.Windows.Forms.Timer { Interval = 1000 };
+            _simTimer.Tick += SimTimer_Tick;
+
+            LoadFlightPlan();
+        }
+
+        protected override void OnShown(EventArgs e)
+        {
+            base.OnShown(e);
+            Program.ShowPendingStartupNotice(this);
+            UpdateService.TryCheckForUpdates(this);
+            _simTimer.Start();
+        }
+
+        protected override void OnFormClosed(FormClosedEventArgs e)
+        {
+            _simTimer.Stop();
+            _sim.Dispose();
+            if (Program.PhaseManager != null)
+                Program.PhaseManager.PhaseChanged -= OnPhaseChanged;
+            base.OnFormClosed(e);
+        }
+
+        internal Control CurrentPage => _menu.Visible ? _menu : _telemetry.Visible ? _telemetry : _settings;
+
+        /// <summary>
+        /// After a reset the window shows the idle state again: phase Preflight, start possible.
+        /// </summary>
+        public void RefreshScenarioUiState()
+        {
+            _panel = null;
+            _telemetry.UpdatePhase(Program.PhaseManager?.CurrentPhase ?? FlightPhaseType.Preflight);
+            ShowPage(_menu);
+        }
+
+        /// <summary>
+        /// The scenario start behind the licence check. Returns false with the refusal message, or
+        /// when a scenario is already running (message empty).
+        /// </summary>
+        internal bool TryStartScenario(out string message)
+        {
+            message = "";
+            if (ServiceTypeHelper.IsMissionTypeLocked)
+                return false;
+
+            if (!LicenseManager.ValidateBeforeScenarioStart(out message))
+                return false;
+
+            Program.ActiveMissionType = ServiceTypeHelper.NormalizeMissionType(SettingsManager.Settings.MissionType);
+            ServiceTypeHelper.SetMissionTypeLocked(true);
+            Program.FlightCycleArmed = true;
+            Program.PhaseManager?.ResetToPreflight();
+            LoadFlightPlan();
+            Program.PlayScenarioSignal();
+
+            if (_panel == null || _panel.IsDisposed)
+            {
+                _panel = new FloatingPanel();
+                _panel.Location = new Point(Right + 8, Top);
+                _panel.Show(this);
+            }
+
+            return true;
+        }
+
+        private void StartScenario()
+        {
+            if (!TryStartScenario(out string message) && !string.IsNullOrWhiteSpace(message))
+                MessageBox.Show(this, message, "Сценарий не запущен", MessageBoxButtons.OK, MessageBoxIcon.Warning);
+        }
+
+        private void AddPageButton(string name, string hint, int left, Action onClick)
+        {
+            var button = new PictureBox
+            {
+                Name = name,
+                Location = new Point(left, 80),
+                Size = new Size(70, 44),
+                BackColor = Color.Transparent,
+                BorderStyle = BorderStyle.FixedSingle,
+                Cursor = Cursors.Hand
+            };
+            button.Click += (s, e) =>
+            {
+                if (UiClickGuard.TryAcceptTabletClick())
+                    onClick();
+            };
+            _toolTip.SetToolTip(button, hint);
+            Controls.Add(button);
+        }
+
+        private void ShowPage(Control page)
+        {
+            _menu.Visible = page == _menu;
+            _telemetry.Visible = page == _telemetry;
+            _settings.Visible = page == _settings;
+        }
+
+        private void LoadFlightPlan()
+        {
+            FlightPlanLoader.TryLoadNewest(SettingsManager.Settings.FlightPlanFolder, out FlightPlanData plan);
+            _telemetry.UpdateFlightPlan(plan);
+            Program.PhaseManager?.SetFlightPlan(plan);
+        }
+
+        private void SimTimer_Tick(object? sender, EventArgs e)
+        {
+            if (_sim.IsOpen)
+            {
+                _sim.ReceiveMessage();
+                return;
+            }
+
+            // While closed, opening is retried every few seconds.
+            if (_ticksUntilRetry-- > 0)
+                return;
+
+            _ticksUntilRetry = SimRetryTicks;
+            _sim.TryOpen(Handle);
+        }
+
+        private void OnAircraftData(AircraftData data)
+        {
+            string key = (data.Title ?? "") + "|" + (data.AtcModel ?? "");
+            if (key != _aircraftKey)
+            {
+                _aircraftKey = key;
+                AircraftSpeedProfileManager.ResolveForCurrentAircraft(data);
+            }
+
+            _telemetry.UpdateData(data);
+            Program.PhaseManager?.Update(data);
+        }
+
+        private void OnSimDisconnected()
+        {
+            _aircraftKey = "";
+            AircraftSpeedProfileManager.Clear();
+            _telemetry.ResetDisplay();
+        }
+
+        private void OnPhaseChanged(FlightPhaseType phase)
+        {
+            if (IsDisposed)
+                return;
+
+            if (InvokeRequired)
+                BeginInvoke(new Action<FlightPhaseType>(_telemetry.UpdatePhase), phase);
+            else
+                _telemetry.UpdatePhase(phase);
+        }
+    }
 }
