@@ -12,7 +12,7 @@ namespace MSFS2024_VIP
     {
         private const double ArrivalApproachRadiusKm = 20.0;
 
-        private readonly HashSet<string> _calloutsDone = new HashSet<string>();
+        private readonly List<string> _callouts = new List<string>();
         private FlightPlanData _plan;
         private AircraftData? _previous;
         private AircraftData? _lastAirborne;
@@ -20,6 +20,11 @@ namespace MSFS2024_VIP
         public event Action<FlightPhaseType> PhaseChanged;
 
         public FlightPhaseType CurrentPhase { get; private set; } = FlightPhaseType.Preflight;
+
+        /// <summary>
+        /// The callouts made this cycle, in order, by sound name.
+        /// </summary>
+        public IReadOnlyList<string> CalloutsThisCycle => _callouts;
 
         /// <summary>
         /// The newest sample, armed or not; the systems check reads the aircraft state from it.
@@ -33,7 +38,7 @@ namespace MSFS2024_VIP
 
         public void ResetToPreflight()
         {
-            _calloutsDone.Clear();
+            _callouts.Clear();
             _previous = null;
             _lastAirborne = null;
             SetPhase(FlightPhaseType.Preflight);
@@ -234,9 +239,10 @@ namespace MSFS2024_VIP
 
         private void Callout(string name, Action play)
         {
-            if (!_calloutsDone.Add(name))
+            if (_callouts.Contains(name))
                 return;
 
+            _callouts.Add(name);
             AppLogger.Log("FlightPhaseManager", "Callout: " + name);
             play();
         }

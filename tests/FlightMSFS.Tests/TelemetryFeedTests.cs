@@ -132,10 +132,12 @@ namespace MSFS2024_VIP.Tests
                 Resolve("a320 cabin 737 livery", null);
                 Assert.Equal("a320neo", AircraftSpeedProfileManager.ActiveProfile.Id);
 
-                // The 737 has no V2 of its own: the category fills it.
+                // The 737 has no climb speed of its own: the category fills it, and it stands in
+                // for the missing V2.
                 Resolve("Boeing 737-800", "B738");
-                Assert.Equal(150, AircraftSpeedProfileManager.ActiveProfile.V2CalloutSpeed);
-                Assert.Equal("V1 140-150 | VR 145-155 | V3 150-160", AircraftSpeedProfileManager.ActiveDisplayLine);
+                Assert.Null(AircraftSpeedProfileManager.ActiveProfile.V2CalloutSpeed);
+                Assert.Equal(170, AircraftSpeedProfileManager.ActiveProfile.SafeClimbCalloutSpeed);
+                Assert.Equal("V1 140-150 | VR 145-155 | V3 170-180", AircraftSpeedProfileManager.ActiveDisplayLine);
 
                 // The category turns callouts off although the profile turns them on.
                 Resolve("Cessna Skyhawk G1000", "C172");
