@@ -30,5 +30,5 @@ PY
 
 export SIMCONNECT_REPLAY="${SIMCONNECT_REPLAY:-$here/SimConnect/sample-flight.csv}"
 export MONO_TRACE_LISTENER="${MONO_TRACE_LISTENER:-Console.Out}"
-export PATH="$here/bin:$PATH"
+export PATH="$here/powershell:$PATH"
 exec mono "$root/src/bin/Debug/net48/FlightMSFS.exe" "$@"

@@ -1,0 +1,275 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using System.Threading;
+using System.Windows.Forms;
+using Xunit;
+
+namespace MSFS2024_VIP.Tests
+{
+    public class ScenarioTests : IDisposable
+    {
+        private readonly MainForm _mainForm;
+
+        public ScenarioTests()
+        {
+            TestEnvironment.Reset();
+            Program.PhaseManager = new FlightPhaseManager();
+            Program.DialogueManager = new DialogueManager();
+            _mainForm = new MainForm();
+            _mainForm.CreateControl();
+            _ = _mainForm.Handle;
+        }
+
+        public void Dispose()
+        {
+            foreach (Form form in Application.OpenForms.Cast<Form>().ToArray())
+                form.Dispose();
+            _mainForm.Dispose();
+            TestEnvironment.Reset();
+            Program.PhaseManager = null;
+        }
+
+        private static FloatingPanel Panel => Application.OpenForms.OfType<FloatingPanel>().FirstOrDefault();
+
+        private static Button PanelButton(string text) => Panel.Controls.OfType<Button>().First(b => b.Text == text);
+
+        private static void PumpUntil(Func<bool> condition, int timeoutMs = 5000)
+        {
+            var deadline = DateTime.UtcNow.AddMilliseconds(timeoutMs);
+            while (!condition() && DateTime.UtcNow < deadline)
+            {
+                Application.DoEvents();
+                Thread.Sleep(20);
+            }
+        }
+
+        [Fact]
+        public void DemoStartWithoutServerLocksTheMissionArmsTheCycleAndFinishUnlocks()
+        {
+            SettingsManager.Settings.MissionType = "VIP";
+
+            Assert.True(_mainForm.TryStartScenario(out string message), message);
+            Assert.True(ServiceTypeHelper.IsMissionTypeLocked);
+            Assert.True(Program.FlightCycleArmed);
+            Assert.Equal(ServiceTypeHelper.VipDisplayName, Program.ActiveMissionType);
+            Assert.Equal(4, LicenseManager.RemainingLaunches);
+            Assert.NotNull(Panel);
+
+            // A second start while the scenario runs does nothing.
+            Assert.False(_mainForm.TryStartScenario(out message));
+            Assert.Equal(4, LicenseManager.RemainingLaunches);
+
+            Program.ResetScenarioAndClosePanel(true);
+            PumpUntil(() => Panel == null);
+            Assert.Null(Panel);
+            Assert.False(ServiceTypeHelper.IsMissionTypeLocked);
+            Assert.False(Program.FlightCycleArmed);
+            Assert.Equal(FlightPhaseType.Preflight, Program.PhaseManager.CurrentPhase);
+            Assert.True(_mainForm.TryStartScenario(out message), message);
+        }
+
+        [Fact]
+        public void RefusedStartChangesNothing()
+        {
+            using (StandIn server = StandIn.LicenseServer())
+            {
+                SettingsManager.Settings.LicenseServerUrl = "http://localhost:" + server.Port;
+
+                Assert.False(_mainForm.TryStartScenario(out string message));
+                Assert.Contains("отклонил", message);
+            }
+
+            Assert.False(ServiceTypeHelper.IsMissionTypeLocked);
+            Assert.False(Program.FlightCycleArmed);
+            Assert.Equal("", Program.ActiveMissionType);
+            Assert.Null(Panel);
+        }
+
+        [Fact]
+        public void BoardingStartsOnceAndMovesThePhaseToBoarding()
+        {
+            Assert.True(_mainForm.TryStartScenario(out string message), message);
+            Program.FlightCycleArmed = false;
+            PanelButton("Посадка").PerformClick();
+
+            Assert.True(Program.BoardingStarted);
+            Assert.True(Program.FlightCycleArmed);
+            Assert.False(PanelButton("Посадка").Enabled);
+
+            Program.PhaseManager.Update(new AircraftData { OnGround = true, EngineRunning = true });
+            Assert.Equal(FlightPhaseType.Boarding, Program.PhaseManager.CurrentPhase);
+            Program.OnUserClickedBoardingButton();
+            Assert.True(Program.BoardingStarted);
+            Assert.False(Program.BoardingCompleted);
+        }
+
+        [Fact]
+        public void MedicalPromptMakesServBlinkAndAClickStopsIt()
+        {
+            SettingsManager.Settings.MissionType = "Медицинский рейс";
+            Assert.True(_mainForm.TryStartScenario(out string message), message);
+            Assert.Equal(ServiceTypeHelper.MedicalDisplayName, Program.ActiveMissionType);
+
+            // The roll of 1 to 3 comes out 1, and the 60 to 180 s wait is cut short.
+            object medical = typeof(FloatingPanel).GetField("_medicalEvents", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(Panel);
+            typeof(MedicalEventManager).GetField("_random", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(medical, new LowestRandom());
+            Program.PhaseManager.Update(new AircraftData { OnGround = false, AltitudeAboveGround = 5000, PlaneAltitude = 5000 });
+            Assert.Equal(FlightPhaseType.Cruise, Program.PhaseManager.CurrentPhase);
+            typeof(MedicalEventManager).GetField("_nextPlayAt", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(medical, DateTime.Now);
+
+            PumpUntil(() => Panel.IsServBlinking);
+            Assert.True(Panel.IsServBlinking);
+            PanelButton("SERV").PerformClick();
+            Assert.False(Panel.IsServBlinking);
+        }
+
+        private sealed class LowestRandom : Random
+        {
+            public override int Next(int minValue, int maxValue) => minValue;
+        }
+
+        [Fact]
+        public void PassengerExitClearsTheFlagsAndResetsThePanel()
+        {
+            Assert.True(_mainForm.TryStartScenario(out string message), message);
+            PanelButton("Посадка").PerformClick();
+            FlightPhaseManager phases = Program.PhaseManager;
+            phases.Update(new AircraftData { OnGround = true, GroundSpeed = 0, EngineRunning = true });
+            phases.Update(new AircraftData { OnGround = true, GroundSpeed = 60, IndicatedAirspeed = 60, EngineRunning = true });
+            phases.Update(new AircraftData { OnGround = false, AltitudeAboveGround = 300, VerticalSpeed = -300, IndicatedAirspeed = 130 });
+            phases.Update(new AircraftData { OnGround = true, GroundSpeed = 0, EngineRunning = false });
+            phases.Update(new AircraftData { OnGround = true, GroundSpeed = 0, EngineRunning = false });
+            Assert.Equal(FlightPhaseType.PostFlight, phases.CurrentPhase);
+
+            PumpUntil(() => !Program.FlightCycleArmed && PanelButton("Посадка").Enabled);
+            Assert.False(Program.FlightCycleArmed);
+            Assert.False(Program.BoardingStarted);
+            Assert.False(Program.BoardingCompleted);
+            Assert.True(PanelButton("Посадка").Enabled);
+            Assert.Equal(FlightPhaseType.Preflight, phases.CurrentPhase);
+        }
+
+        [Fact]
+        public void RandomEventsFollowTheToggleAndThePhases()
+        {
+            var manager = new RandomEventsManager();
+            int raised = 0;
+            RandomEvent last = null;
+            manager.EventTriggered += ev =>
+            {
+                raised++;
+                last = ev;
+            };
+
+            SettingsManager.Settings.EnableRandomEvents = false;
+            for (int i = 0; i < 300; i++)
+                manager.OnPhaseChanged(FlightPhaseType.Cruise);
+            Assert.Equal(0, raised);
+
+            SettingsManager.Settings.EnableRandomEvents = true;
+            foreach (FlightPhaseType phase in new[] { FlightPhaseType.Preflight, FlightPhaseType.Boarding, FlightPhaseType.Takeoff, FlightPhaseType.Landing, FlightPhaseType.PostFlight })
+            {
+                for (int i = 0; i < 300; i++)
+                    manager.OnPhaseChanged(phase);
+            }
+            Assert.Equal(0, raised);
+
+            for (int i = 0; i < 300; i++)
+            {
+                int before = raised;
+                manager.OnPhaseChanged(FlightPhaseType.Cruise);
+                Assert.InRange(raised - before, 0, 1);
+                if (raised > before)
+                    Assert.Contains(FlightPhaseType.Cruise, last.AllowedPhases);
+            }
+            Assert.True(raised > 0);
+        }
+    }
+
+    public class SystemsCheckTests
+    {
+        private static readonly string CheckinFolder = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Sounds", "Checkin");
+
+        public SystemsCheckTests()
+        {
+            TestEnvironment.Reset();
+        }
+
+        /// <summary>
+        /// True when the check reaches the given clip: the clip is made present and the audio lock
+        /// held, so a check that plays it stops there until the lock is released.
+        /// </summary>
+        private static bool PlaysClip(AircraftData data, string clip)
+        {
+            string path = Path.Combine(CheckinFolder, clip);
+            Directory.CreateDirectory(CheckinFolder);
+            File.WriteAllText(path, "not a real sound");
+            var completed = new ManualResetEventSlim();
+            bool stoppedAtClip;
+            try
+            {
+                lock (DialogueManager.SharedAudioLock)
+                {
+                    SystemsChecker.PerformCheck(data, completed.Set);
+                    stoppedAtClip = !completed.Wait(700);
+                }
+
+                Assert.True(completed.Wait(5000));
+            }
+            finally
+            {
+                File.Delete(path);
+            }
+
+            return stoppedAtClip;
+        }
+
+        [Fact]
+        public void CheckPicksGearFuelAndFlapsClipsByTheAircraftState()
+        {
+            var data = new AircraftData { GearUp = true, FuelPercent = 55, FlapsPercent = 12 };
+            Assert.True(PlaysClip(data, "Gearnorm.wav"));
+            Assert.True(PlaysClip(data, "Fuel50.wav"));
+            Assert.True(PlaysClip(data, "Flaps15.wav"));
+            Assert.False(PlaysClip(data, "Gearoff.wav"));
+            Assert.False(PlaysClip(data, "Flaps10.wav"));
+
+            data = new AircraftData { GearUp = false, FuelPercent = 29.9, FlapsPercent = 0.5 };
+            Assert.True(PlaysClip(data, "Gearoff.wav"));
+            Assert.True(PlaysClip(data, "Fuel0.wav"));
+            Assert.True(PlaysClip(data, "Flapsoff.wav"));
+            Assert.False(PlaysClip(data, "Fuel45.wav"));
+        }
+
+        [Fact]
+        public void CancelSkipsTheCompletion()
+        {
+            string path = Path.Combine(CheckinFolder, "Checkingsystems1.wav");
+            Directory.CreateDirectory(CheckinFolder);
+            File.WriteAllText(path, "not a real sound");
+            var completed = new ManualResetEventSlim();
+            try
+            {
+                lock (DialogueManager.SharedAudioLock)
+                {
+                    SystemsChecker.PerformCheck(default, completed.Set);
+                    Thread.Sleep(200);
+                    SystemsChecker.Cancel();
+                }
+
+                Assert.False(completed.Wait(1000));
+            }
+            finally
+            {
+                File.Delete(path);
+            }
+
+            // The next check runs again and completes.
+            var second = new ManualResetEventSlim();
+            SystemsChecker.PerformCheck(default, second.Set);
+            Assert.True(second.Wait(5000));
+        }
+    }
+}
