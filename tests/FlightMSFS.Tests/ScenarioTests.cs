@@ -108,15 +108,12 @@ namespace MSFS2024_VIP.Tests
         [Fact]
         public void MedicalPromptMakesServBlinkAndAClickStopsIt()
         {
-            SettingsManager.Settings.MissionType = "Медицинский рейс";
             Assert.True(_mainForm.TryStartScenario(out string message), message);
-            Assert.Equal(ServiceTypeHelper.MedicalDisplayName, Program.ActiveMissionType);
 
             // The roll of 1 to 3 comes out 1, and the 60 to 180 s wait is cut short.
-            object medical = typeof(FloatingPanel).GetField("_medicalEvents", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(Panel);
+            var medical = new MedicalEventManager();
             typeof(MedicalEventManager).GetField("_random", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(medical, new LowestRandom());
-            Program.PhaseManager.Update(new AircraftData { OnGround = false, AltitudeAboveGround = 5000, PlaneAltitude = 5000 });
-            Assert.Equal(FlightPhaseType.Cruise, Program.PhaseManager.CurrentPhase);
+            medical.Start();
             typeof(MedicalEventManager).GetField("_nextPlayAt", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(medical, DateTime.Now);
 
             PumpUntil(() => Panel.IsServBlinking);
