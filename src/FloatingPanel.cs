@@ -15,7 +15,6 @@ namespace MSFS2024_VIP
         private readonly Button btnSystemsCheck;
         private readonly Button btnServ;
         private readonly Button btnCoffee;
-        private readonly Button btnClose;
         private readonly Timer _servBlinkTimer;
         private readonly VipEventManager _vipEvents = new VipEventManager();
         private readonly MedicalEventManager _medicalEvents = new MedicalEventManager();
@@ -38,7 +37,7 @@ namespace MSFS2024_VIP
             btnSystemsCheck = AddButton("Проверка систем", 52, BtnSystemsCheck_Click);
             btnServ = AddButton("SERV", 96, BtnServ_Click);
             btnCoffee = AddButton("Кофе", 140, BtnCoffee_Click);
-            btnClose = AddButton("Закрыть", 192, BtnClose_Click);
+            AddButton("Закрыть", 192, BtnClose_Click);
             btnCoffee.Visible = ServiceTypeHelper.IsVipActive();
 
             _servBlinkTimer = new Timer { Interval = 400 };

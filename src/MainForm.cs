@@ -140,7 +140,11 @@ namespace MSFS2024_VIP
             _telemetry = new TelemetryControl { Location = new Point(8, 137) };
             _menu = new MainMenuControl { Location = new Point(0, 174), Size = new Size(333, 404) };
             _settings = new SettingsControl { Location = new Point((333 - 302) / 2, 137) };
-            _settings.LicenseRequested += () => new LicenseForm().ShowDialog(this);
+            _settings.LicenseRequested += () =>
+            {
+                using (var licenseForm = new LicenseForm())
+                    licenseForm.ShowDialog(this);
+            };
             Controls.Add(_telemetry);
             Controls.Add(_menu);
             Controls.Add(_settings);
@@ -178,8 +182,6 @@ namespace MSFS2024_VIP
                 Program.PhaseManager.PhaseChanged -= OnPhaseChanged;
             base.OnFormClosed(e);
         }
-
-        internal Control CurrentPage => _menu.Visible ? _menu : _telemetry.Visible ? _telemetry : _settings;
 
         /// <summary>
         /// After a reset the window shows the idle state again: phase Preflight, start possible.
