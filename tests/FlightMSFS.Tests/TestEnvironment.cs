@@ -22,6 +22,9 @@ namespace MSFS2024_VIP.Tests
 
         public static string SettingsFolder => Path.Combine(ConfigHome, "MSFS2024_VIP");
 
+        private const string LocalSettings =
+            "{\"LicenseServerUrl\":\"http://localhost:1\",\"UpdateManifestUrl\":\"https://localhost:1/version.json\"}";
+
         /// <summary>
         /// Runs before any test touches SettingsManager, so settings, caches and logs go to a
         /// temporary folder. Nothing listens on the licence address, so the licence code takes its
@@ -32,8 +35,7 @@ namespace MSFS2024_VIP.Tests
         {
             Directory.CreateDirectory(SettingsFolder);
             Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", ConfigHome);
-            File.WriteAllText(Path.Combine(SettingsFolder, "settings.json"),
-                "{\"LicenseServerUrl\":\"http://localhost:1\",\"UpdateManifestUrl\":\"https://localhost:1/version.json\"}");
+            File.WriteAllText(Path.Combine(SettingsFolder, "settings.json"), LocalSettings);
         }
 
         /// <summary>
@@ -42,9 +44,7 @@ namespace MSFS2024_VIP.Tests
         /// </summary>
         public static void Reset()
         {
-            SettingsManager.Settings.GetType();
-            File.WriteAllText(Path.Combine(SettingsFolder, "settings.json"),
-                "{\"LicenseServerUrl\":\"http://localhost:1\",\"UpdateManifestUrl\":\"https://localhost:1/version.json\"}");
+            File.WriteAllText(Path.Combine(SettingsFolder, "settings.json"), LocalSettings);
             SettingsManager.Load();
             Program.BoardingStarted = false;
             Program.BoardingCompleted = false;
