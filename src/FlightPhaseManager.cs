@@ -57,7 +57,7 @@ namespace MSFS2024_VIP
 
             SetPhase(next);
             if (next != current)
-                PlayPhaseCallouts(next, data);
+                PlayPhaseCallouts(next);
 
             PlayFlightCallouts(data);
 
@@ -128,7 +128,7 @@ namespace MSFS2024_VIP
             PhaseChanged?.Invoke(phase);
         }
 
-        private void PlayPhaseCallouts(FlightPhaseType phase, AircraftData d)
+        private void PlayPhaseCallouts(FlightPhaseType phase)
         {
             DialogueManager dm = Program.DialogueManager;
             if (dm == null)
