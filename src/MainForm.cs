@@ -203,6 +203,12 @@ namespace MSFS2024_VIP
             if (ServiceTypeHelper.IsMissionTypeLocked)
                 return false;
 
+            if (!LicenseManager.IsMissionAllowed(SettingsManager.Settings.MissionType))
+            {
+                message = "Этот сценарий доступен в Рейс Плюс Premium.";
+                return false;
+            }
+
             if (!LicenseManager.ValidateBeforeScenarioStart(out message))
                 return false;
 

@@ -88,6 +88,19 @@ namespace MSFS2024_VIP.Tests
         }
 
         [Fact]
+        public void SavedPremiumMissionIsRefusedToTheDemoBeforeALaunchIsUsed()
+        {
+            SettingsManager.Settings.MissionType = ServiceTypeHelper.MedicalDisplayName;
+            int launches = LicenseManager.RemainingLaunches;
+
+            Assert.False(_mainForm.TryStartScenario(out string message));
+            Assert.Equal("Этот сценарий доступен в Рейс Плюс Premium.", message);
+            Assert.Equal(launches, LicenseManager.RemainingLaunches);
+            Assert.False(ServiceTypeHelper.IsMissionTypeLocked);
+            Assert.Null(Panel);
+        }
+
+        [Fact]
         public void BoardingStartsOnceAndMovesThePhaseToBoarding()
         {
             Assert.True(_mainForm.TryStartScenario(out string message), message);
