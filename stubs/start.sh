@@ -1,8 +1,9 @@
 #!/usr/bin/env bash
 # Builds and starts FlightMSFS under Mono with what it needs from stubs/: the SimConnect stand-in
-# replaying a recorded flight (SIMCONNECT_REPLAY, default: the sample flight), the powershell.exe
-# stand-in on PATH, and settings.json pointed at the localhost addresses of the licence and update
-# stand-ins (and at the sample flight plans when no plan folder is chosen yet).
+# replaying a recorded flight (SIMCONNECT_REPLAY, default: the sample flight that
+# SimConnect/sample_flight.py writes), the powershell.exe stand-in on PATH, and settings.json
+# pointed at the localhost addresses of the licence and update stand-ins (and at the sample flight
+# plans when no plan folder is chosen yet).
 set -euo pipefail
 here=$(cd "$(dirname "$0")" && pwd)
 root=$(dirname "$here")
@@ -28,7 +29,10 @@ with open(path, "w", encoding="utf-8") as f:
     json.dump(settings, f, ensure_ascii=False, indent=2)
 PY
 
-export SIMCONNECT_REPLAY="${SIMCONNECT_REPLAY:-$here/SimConnect/sample-flight.csv}"
+if [ -z "${SIMCONNECT_REPLAY:-}" ]; then
+    python3 "$here/SimConnect/sample_flight.py" "$here/SimConnect/sample-flight.csv"
+    export SIMCONNECT_REPLAY="$here/SimConnect/sample-flight.csv"
+fi
 export MONO_TRACE_LISTENER="${MONO_TRACE_LISTENER:-Console.Out}"
 export PATH="$here/powershell:$PATH"
 exec mono "$root/src/bin/Debug/net48/FlightMSFS.exe" "$@"
