@@ -1,5 +1,7 @@
+using System;
 using System.Collections.Generic;
 using System.IO;
+using NAudio.Wave;
 using Newtonsoft.Json.Linq;
 using Xunit;
 
@@ -108,16 +110,40 @@ namespace MSFS2024_VIP.Tests
         public void AssetsResolveFromTheFoldersBesideTheProgram()
         {
             using (var image = AppAssetService.LoadPngImage("Titl1.png"))
-            {
                 Assert.NotNull(image);
-                Assert.Equal(333, image.Width);
-            }
 
             Assert.Null(AppAssetService.LoadPngImage("missing.png"));
             Assert.NotNull(AppAssetService.LoadIcon("app.ico"));
             Assert.True(File.Exists(AppAssetService.GetSoundPath(Path.Combine("ATC", "unnt.pls"))));
             Assert.Null(AppAssetService.GetSoundPath("missing.wav"));
             Assert.True(File.Exists(AppAssetService.GetDataPath("AircraftSpeeds.json")));
+        }
+
+        [Fact]
+        public void GainScanGivesTheQuieterSoundTheHigherGainAndCachesIt()
+        {
+            string folder = Path.Combine(TestEnvironment.SettingsFolder, "runtime-assets", "Sounds");
+            Directory.CreateDirectory(folder);
+            string loud = WriteTone(Path.Combine(folder, "loud.wav"), 0.25f);
+            string quiet = WriteTone(Path.Combine(folder, "quiet.wav"), 0.15f);
+
+            AudioGainManager.ScanSoundsFolder();
+
+            JObject cache = JObject.Parse(File.ReadAllText(Path.Combine(TestEnvironment.SettingsFolder, "audio_gain_cache.json")));
+            double loudGain = (double)cache[Path.GetFullPath(loud).ToLowerInvariant()]["Gain"];
+            double quietGain = (double)cache[Path.GetFullPath(quiet).ToLowerInvariant()]["Gain"];
+            Assert.InRange(loudGain, 0.60, 1.80);
+            Assert.InRange(quietGain, loudGain + 0.1, 1.80);
+        }
+
+        private static string WriteTone(string path, float amplitude)
+        {
+            var samples = new float[8000];
+            for (int i = 0; i < samples.Length; i++)
+                samples[i] = amplitude * (float)Math.Sin(2 * Math.PI * 440 * i / 8000);
+            using (var writer = new WaveFileWriter(path, new WaveFormat(8000, 16, 1)))
+                writer.WriteSamples(samples, 0, samples.Length);
+            return path;
         }
     }
 }

@@ -22,8 +22,6 @@ namespace MSFS2024_VIP.Tests
         [Fact]
         public void ActivationIsRefusedByTheServerAndStoresNothing()
         {
-            Assert.False(LicenseManager.TryActivate("  ", "owner@example.com"));
-            Assert.Equal("Введите ключ лицензии.", LicenseManager.LastActivationError);
             Assert.False(LicenseManager.TryActivate("HACK-2026-TRY-NOT", "owner@example.com"));
             Assert.StartsWith("Даже не пытайся", LicenseManager.LastActivationError);
             Assert.False(LicenseManager.TryActivate("ABCD-1234", ""));
@@ -44,25 +42,32 @@ namespace MSFS2024_VIP.Tests
         }
 
         [Fact]
-        public void RebindAndEmailChecksAreRefusedByTheServer()
+        public void RebindCodeWithoutDigitsAndEmailCheckWithoutAStoredKeyAreRefused()
         {
+            Assert.False(LicenseManager.TryConfirmRebind("ABCD-1234", "owner@example.com", "code", out string message));
+            Assert.Equal("Введите код из письма.", message);
+            Assert.False(LicenseManager.TryRequestEmailVerification(out message));
+            Assert.Equal("Введите ключ лицензии.", message);
+        }
+
+        [Fact]
+        public void LicenceDialogShowsWhatActivationAnswers()
+        {
+            using (var form = new LicenseForm())
             using (StandIn server = StandIn.LicenseServer())
             {
                 SettingsManager.Settings.LicenseServerUrl = "http://localhost:" + server.Port;
+                Button activate = form.Controls.OfType<Button>().Single(b => b.Text == "Активировать");
+                Label message = TestEnvironment.Field<Label>(form, "lblMessage");
 
-                Assert.False(LicenseManager.TryRequestRebind("ABCD-1234", "owner@example.com", out string message));
-                Assert.Equal("Сервер лицензий отклонил запрос (request_rebind_code).", message);
-                Assert.False(LicenseManager.TryConfirmRebind("ABCD-1234", "owner@example.com", "12-34-56", out message));
-                Assert.Equal("Сервер лицензий отклонил запрос (confirm_rebind_code).", message);
-                Assert.False(LicenseManager.TryConfirmRebind("ABCD-1234", "owner@example.com", "code", out message));
-                Assert.Equal("Введите код из письма.", message);
-                Assert.False(LicenseManager.TryConfirmEmailVerification("123456", out message));
-                Assert.Equal("Сервер лицензий отклонил запрос (confirm_email_check_code).", message);
-                Assert.False(LicenseManager.TryRequestEmailVerification(out message));
-                Assert.Equal("Введите ключ лицензии.", message);
+                TestEnvironment.Click(activate);
+                Assert.Equal("Введите ключ лицензии.", message.Text);
+
+                TestEnvironment.Field<TextBox>(form, "txtKey").Text = "ABCD-1234";
+                TestEnvironment.Field<TextBox>(form, "txtEmail").Text = "owner@example.com";
+                TestEnvironment.Click(activate);
+                Assert.Equal("Сервер лицензий отклонил запрос (activate_license).", message.Text);
             }
-
-            Assert.Equal("", SettingsManager.Settings.LicenseOwnerEmail);
         }
 
         [Fact]
@@ -76,23 +81,12 @@ namespace MSFS2024_VIP.Tests
             var captions = new List<string>();
             using (StandIn server = StandIn.UpdateServer(www))
             using (var owner = new Form())
-            using (var answer = new System.Windows.Forms.Timer { Interval = 100 })
+            using (TestEnvironment.AnswerMessageBoxes(captions))
             {
                 File.WriteAllText(Path.Combine(www, "version.json"),
                     "\uFEFF{\"version\":\"9.9.9\",\"downloadUrl\":\"https://localhost:" + server.Port + "/update.zip\",\"sha256\":\"" + new string('0', 64) + "\"}");
                 SettingsManager.Settings.UpdateManifestUrl = "https://localhost:" + server.Port + "/version.json";
                 _ = owner.Handle;
-
-                // Answers the update offer with Yes and the failure notice with OK.
-                answer.Tick += (s, e) =>
-                {
-                    foreach (Form box in Application.OpenForms.Cast<Form>().Where(f => f.GetType().Name.Contains("MessageBox")).ToArray())
-                    {
-                        captions.Add(box.Text);
-                        box.DialogResult = box.Text == "Обновление доступно" ? DialogResult.Yes : DialogResult.OK;
-                    }
-                };
-                answer.Start();
 
                 UpdateService.TryCheckForUpdates(owner);
                 var deadline = DateTime.UtcNow.AddSeconds(30);

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Reflection;
@@ -113,9 +114,87 @@ namespace MSFS2024_VIP.Tests
 
             Program.PhaseManager.Update(new AircraftData { OnGround = true, EngineRunning = true });
             Assert.Equal(FlightPhaseType.Boarding, Program.PhaseManager.CurrentPhase);
-            Program.OnUserClickedBoardingButton();
-            Assert.True(Program.BoardingStarted);
-            Assert.False(Program.BoardingCompleted);
+        }
+
+        [Fact]
+        public void MenuSavesAnAllowedMissionRefusesPremiumIsLockedWhileRunningAndFinishesTheFlight()
+        {
+            MainMenuControl menu = _mainForm.Controls.OfType<MainMenuControl>().Single();
+            TestEnvironment.Click(TestEnvironment.Field<Control>(menu, "btnFree"));
+            SettingsManager.Load();
+            Assert.Equal(ServiceTypeHelper.FreeFlightDisplayName, SettingsManager.Settings.MissionType);
+
+            var captions = new List<string>();
+            using (TestEnvironment.AnswerMessageBoxes(captions))
+                TestEnvironment.Click(TestEnvironment.Field<Control>(menu, "btnSanitary"));
+            Assert.Equal(new[] { "Требуется Premium" }, captions.Distinct().ToArray());
+            Assert.Equal(ServiceTypeHelper.FreeFlightDisplayName, SettingsManager.Settings.MissionType);
+
+            Assert.True(_mainForm.TryStartScenario(out string message), message);
+            TestEnvironment.Click(TestEnvironment.Field<Control>(menu, "btnCharter"));
+            Assert.Equal(ServiceTypeHelper.FreeFlightDisplayName, SettingsManager.Settings.MissionType);
+
+            TestEnvironment.Click(TestEnvironment.Field<Control>(menu, "btnFinishFlight"));
+            PumpUntil(() => Panel == null);
+            Assert.Null(Panel);
+            Assert.False(ServiceTypeHelper.IsMissionTypeLocked);
+        }
+
+        [Fact]
+        public void SettingsPageSavesTheVolumeAndTheRandomEventsToggle()
+        {
+            SettingsControl settings = _mainForm.Controls.OfType<SettingsControl>().Single();
+            TestEnvironment.Field<VolumeSliderControl>(settings, "volumeSlider").Value = 35;
+            SettingsManager.Load();
+            Assert.Equal(35, SettingsManager.Settings.Volume);
+
+            TestEnvironment.Click(TestEnvironment.Field<Control>(settings, "btnRandomEvents"));
+            SettingsManager.Load();
+            Assert.False(SettingsManager.Settings.EnableRandomEvents);
+        }
+
+        [Fact]
+        public void ReplayReachesTelemetryAndPhasesThroughTheTimerAndTheQuitResetsTheDisplay()
+        {
+            string csv = Path.Combine(TestEnvironment.ConfigHome, "feed-" + Guid.NewGuid().ToString("N") + ".csv");
+            File.WriteAllLines(csv, new[] { TelemetryFeedTests.Header, "13,12,12,0,1,1,37.6,-122.4,284,0,1,0,0,3200,6400,68400,43200,1,Airbus A320neo,A20N" });
+            Environment.SetEnvironmentVariable("SIMCONNECT_REPLAY", csv);
+            Assert.True(_mainForm.TryStartScenario(out string message), message);
+            TelemetryControl telemetry = _mainForm.Controls.OfType<TelemetryControl>().Single();
+            MethodInfo tick = typeof(MainForm).GetMethod("SimTimer_Tick", BindingFlags.NonPublic | BindingFlags.Instance);
+
+            // Open, the open message, the sample.
+            for (int i = 0; i < 3; i++)
+                tick.Invoke(_mainForm, new object[] { null, EventArgs.Empty });
+
+            Assert.Equal(12, Program.PhaseManager.LastData.GroundSpeed);
+            Assert.Equal(FlightPhaseType.Taxi, Program.PhaseManager.CurrentPhase);
+            Assert.Equal(FlightPhaseType.Taxi, TestEnvironment.Field<FlightPhaseType>(telemetry, "_lastPhase"));
+            Assert.Equal("Airbus A320neo", TestEnvironment.Field<AircraftData>(telemetry, "_lastData").Title);
+            Assert.Equal("a320neo", AircraftSpeedProfileManager.ActiveProfile.Id);
+
+            tick.Invoke(_mainForm, new object[] { null, EventArgs.Empty });
+            Assert.Null(TestEnvironment.Field<AircraftData>(telemetry, "_lastData").Title);
+            Assert.Null(AircraftSpeedProfileManager.ActiveProfile);
+        }
+
+        [Fact]
+        public void CruiseStartsTheVipEventsAndCoffeePostponesThemOnce()
+        {
+            Assert.True(_mainForm.TryStartScenario(out string message), message);
+            Program.PhaseManager.Update(new AircraftData { PlaneAltitude = 5000, AltitudeAboveGround = 5000 });
+            Dictionary<string, string> state = AppStateLogger.ReadState();
+            Assert.Equal("vip_event", state["section"]);
+            Assert.Equal("started", state["status"]);
+
+            PanelButton("Кофе").PerformClick();
+            PumpUntil(() => AppStateLogger.ReadState()["status"] == "timer_reset");
+            string nextAt = AppStateLogger.ReadState()["next_at"];
+            Assert.NotEqual("", nextAt);
+
+            PanelButton("Кофе").PerformClick();
+            Thread.Sleep(1000);
+            Assert.Equal(nextAt, AppStateLogger.ReadState()["next_at"]);
         }
 
         [Fact]

@@ -1,6 +1,10 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
+using System.Linq;
+using System.Reflection;
 using System.Runtime.CompilerServices;
+using System.Windows.Forms;
 using Xunit;
 
 // The program keeps its settings, licence state and flags in static members, so tests run one at
@@ -40,7 +44,7 @@ namespace MSFS2024_VIP.Tests
 
         /// <summary>
         /// Fresh settings as a new install has them, pointed at localhost, and the scenario flags
-        /// cleared.
+        /// and playback pause cleared.
         /// </summary>
         public static void Reset()
         {
@@ -51,6 +55,42 @@ namespace MSFS2024_VIP.Tests
             Program.FlightCycleArmed = false;
             Program.ActiveMissionType = "";
             ServiceTypeHelper.SetMissionTypeLocked(false);
+            // Ends the 5 s playback pause that a Finish Flight click leaves.
+            AudioService.StopScenarioPlaybackTail(-1);
+        }
+
+        public static T Field<T>(object owner, string name)
+        {
+            return (T)owner.GetType().GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(owner);
+        }
+
+        /// <summary>
+        /// Clicks a control as the user does, through its Click handlers. The tablet click guard is
+        /// cleared first, since a test clicks faster than the guard lets through.
+        /// </summary>
+        public static void Click(Control control)
+        {
+            typeof(UiClickGuard).GetField("_lastTabletClickUtc", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, DateTime.MinValue);
+            typeof(Control).GetMethod("OnClick", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(control, new object[] { EventArgs.Empty });
+        }
+
+        /// <summary>
+        /// A started timer that answers every open message box with Yes (which closes an OK box too)
+        /// and keeps its caption.
+        /// </summary>
+        public static Timer AnswerMessageBoxes(List<string> captions)
+        {
+            var timer = new Timer { Interval = 100 };
+            timer.Tick += (s, e) =>
+            {
+                foreach (Form box in Application.OpenForms.Cast<Form>().Where(f => f.GetType().Name.Contains("MessageBox")).ToArray())
+                {
+                    captions.Add(box.Text);
+                    box.DialogResult = DialogResult.Yes;
+                }
+            };
+            timer.Start();
+            return timer;
         }
     }
 }
