@@ -114,8 +114,8 @@ namespace MSFS2024_VIP
         }
 
         /// <summary>
-        /// Reshuffles and reschedules but never creates a worker thread. Playback depends on a
-        /// worker that is still alive.
+        /// Reshuffles and reschedules, and creates a worker when none is running, as after the
+        /// event has played.
         /// </summary>
         public void ResetForNewCycle()
         {
@@ -131,6 +131,12 @@ namespace MSFS2024_VIP
                     _remaining.Enqueue(file);
 
                 ScheduleNextLocked();
+
+                if (_worker == null || !_worker.IsAlive)
+                {
+                    _worker = new Thread(RunLoop) { IsBackground = true };
+                    _worker.Start();
+                }
             }
 
             Log("VIP event cycle reset");
@@ -163,8 +169,13 @@ namespace MSFS2024_VIP
 
                 lock (_sync)
                 {
+                    // The worker is cleared under the lock as it decides to exit, so a Start or
+                    // reset that follows creates a new one.
                     if (!_running || !_enabled || _playedThisCycle)
+                    {
+                        _worker = null;
                         return;
+                    }
 
                     // MinValue means "not scheduled".
                     if (_nextPlayAt == DateTime.MinValue)
@@ -188,6 +199,7 @@ namespace MSFS2024_VIP
                         // reset arriving during playback is refused.
                         _playedThisCycle = true;
                         _timerResetAllowed = false;
+                        _worker = null;
                     }
                 }
 
@@ -239,13 +251,15 @@ namespace MSFS2024_VIP
         {
             try
             {
-                AppStateLogger.AppendSnapshot("vip_event",
-                    new KeyValuePair<string, string>("status", status ?? ""),
-                    new KeyValuePair<string, string>("current", current ?? ""),
-                    new KeyValuePair<string, string>("played", _playedThisCycle ? "1" : "0"),
-                    new KeyValuePair<string, string>("remaining", string.Join(",", _remaining.ToArray())),
-                    new KeyValuePair<string, string>("next_at", _nextPlayAt == DateTime.MinValue ? "" : _nextPlayAt.ToString("HH:mm:ss")),
-                    new KeyValuePair<string, string>("timer_reset_allowed", _timerResetAllowed ? "1" : "0"));
+                // Read under the lock, since Start and ResetForNewCycle refill the queue.
+                lock (_sync)
+                    AppStateLogger.AppendSnapshot("vip_event",
+                        new KeyValuePair<string, string>("status", status ?? ""),
+                        new KeyValuePair<string, string>("current", current ?? ""),
+                        new KeyValuePair<string, string>("played", _playedThisCycle ? "1" : "0"),
+                        new KeyValuePair<string, string>("remaining", string.Join(",", _remaining.ToArray())),
+                        new KeyValuePair<string, string>("next_at", _nextPlayAt == DateTime.MinValue ? "" : _nextPlayAt.ToString("HH:mm:ss")),
+                        new KeyValuePair<string, string>("timer_reset_allowed", _timerResetAllowed ? "1" : "0"));
             }
             catch
             {

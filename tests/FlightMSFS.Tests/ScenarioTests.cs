@@ -198,6 +198,25 @@ namespace MSFS2024_VIP.Tests
         }
 
         [Fact]
+        public void VipEventPlaysAgainAfterTheCycleIsReset()
+        {
+            var vip = new VipEventManager();
+            int played = 0;
+            vip.EventPlayed += () => Interlocked.Increment(ref played);
+            FieldInfo nextPlayAt = typeof(VipEventManager).GetField("_nextPlayAt", BindingFlags.NonPublic | BindingFlags.Instance);
+
+            vip.Start();
+            nextPlayAt.SetValue(vip, DateTime.Now);
+            PumpUntil(() => played == 1);
+            vip.ResetForNewCycle();
+            nextPlayAt.SetValue(vip, DateTime.Now);
+            PumpUntil(() => played == 2);
+            vip.Stop();
+
+            Assert.Equal(2, played);
+        }
+
+        [Fact]
         public void MedicalPromptMakesServBlinkAndAClickStopsIt()
         {
             Assert.True(_mainForm.TryStartScenario(out string message), message);
