@@ -919,11 +919,12 @@ namespace MSFS2024_VIP
                 };
 
                 // The stream and output are built outside the lock because opening a network
-                // stream can be slow. Stop may run meanwhile, so _isPlaying is checked again here.
-                // If it was cleared, the new objects are disposed rather than played.
+                // stream can be slow. Stop and a new Start may run meanwhile, so _isPlaying is
+                // checked again here. If it was cleared, or another Start's worker already stored
+                // its stream, the new objects are disposed rather than played.
                 lock (Sync)
                 {
-                    if (!_isPlaying)
+                    if (!_isPlaying || _reader != null)
                     {
                         reader.Dispose();
                         output.Dispose();
