@@ -15,14 +15,16 @@ namespace MSFS2024_VIP
     public static class AudioGainManager
     {
         /// <summary>
-        /// Length and LastWriteUtcTicks tell whether a cached entry still matches the file on disk.
-        /// If either differs, the file is analysed again.
+        /// Length and LastWriteUtcTicks tell whether a cached entry still matches the file on disk,
+        /// and TargetRms whether its gain was computed for the current target. If any differs, the
+        /// file is analysed again.
         /// </summary>
         private sealed class AudioGainCacheEntry
         {
             public long Length { get; set; }
             public long LastWriteUtcTicks { get; set; }
             public double Rms { get; set; }
+            public double TargetRms { get; set; }
             public double Gain { get; set; } = 1.0;
         }
 
@@ -110,11 +112,12 @@ namespace MSFS2024_VIP
 
                         lock (CacheLock)
                         {
-                            // If size and write time are unchanged, the file is skipped, so only
-                            // new or edited files pay the decoding cost.
+                            // If size, write time and target are unchanged, the file is skipped, so
+                            // only new or edited files pay the decoding cost.
                             if (_cache.TryGetValue(key, out var old) &&
                                 old.Length == info.Length &&
-                                old.LastWriteUtcTicks == info.LastWriteTimeUtc.Ticks)
+                                old.LastWriteUtcTicks == info.LastWriteTimeUtc.Ticks &&
+                                old.TargetRms == GetTargetRms())
                             {
                                 continue;
                             }
@@ -248,6 +251,7 @@ namespace MSFS2024_VIP
                 Length = info.Length,
                 LastWriteUtcTicks = info.LastWriteTimeUtc.Ticks,
                 Rms = rms,
+                TargetRms = targetRms,
                 Gain = ClampGain(rawGain, false)
             };
         }
