@@ -135,7 +135,9 @@ namespace MSFS2024_VIP
 
         public void PlayPassengerExitAndReset()
         {
-            // Runs on a background thread because the final announcement blocks until it ends.
+            // Runs on a background thread because the final announcement blocks until it ends. The
+            // open forms are looked up back on the calling UI thread.
+            SynchronizationContext uiContext = SynchronizationContext.Current;
             new Thread(() =>
             {
                 try
@@ -158,17 +160,20 @@ namespace MSFS2024_VIP
                 {
                     try
                     {
-                        foreach (Form form in Application.OpenForms)
+                        uiContext.Post(_ =>
                         {
-                            if (form is FloatingPanel panel)
+                            foreach (Form form in Application.OpenForms)
                             {
-                                // UI controls must be touched on their own thread, so the reset is
-                                // posted with BeginInvoke. Only the first FloatingPanel found is
-                                // reset.
-                                panel.BeginInvoke((Action)(() => panel.ResetScenarioUi(true)));
-                                break;
+                                if (form is FloatingPanel panel)
+                                {
+                                    // UI controls must be touched on their own thread, so the reset
+                                    // is posted with BeginInvoke. Only the first FloatingPanel found
+                                    // is reset.
+                                    panel.BeginInvoke((Action)(() => panel.ResetScenarioUi(true)));
+                                    break;
+                                }
                             }
-                        }
+                        }, null);
                     }
                     catch
                     {

@@ -14,6 +14,7 @@ namespace MSFS2024_VIP
         private readonly object _sync = new object();
         private readonly Random _random = new Random();
         private Thread? _worker;
+        private SynchronizationContext? _uiContext;
         private DateTime _nextPlayAt = DateTime.MinValue;
         private bool _enabled;
         private bool _running;
@@ -36,6 +37,8 @@ namespace MSFS2024_VIP
 
                 _enabled = true;
                 _running = true;
+                // Start runs on the UI thread, where the prompt later looks up the panel.
+                _uiContext = SynchronizationContext.Current;
                 ScheduleNextLocked();
 
                 // A worker that is still alive picks up the new schedule instead of a second one
@@ -94,9 +97,11 @@ namespace MSFS2024_VIP
 
                 lock (_sync)
                 {
-                    // Stop, Reset or a finished roll all end the thread here.
+                    // Stop, Reset or a finished roll all end the thread here. The worker is
+                    // cleared under the lock as it decides to exit, so a later Start creates one.
                     if (!_running || !_enabled || _playedThisCycle)
                     {
+                        _worker = null;
                         return;
                     }
 
@@ -115,6 +120,7 @@ namespace MSFS2024_VIP
                         }
                         _enabled = false;
                         _running = false;
+                        _worker = null;
                     }
                 }
 
@@ -135,16 +141,20 @@ namespace MSFS2024_VIP
 
             try
             {
-                // This runs on a background thread, so panel work is posted to its UI thread. With
-                // no FloatingPanel open the prompt is not shown, yet the cycle is still spent.
-                foreach (Form form in Application.OpenForms)
+                // This runs on a background thread, so the open forms are looked up on the UI
+                // thread and panel work is posted to the panel's thread. With no FloatingPanel open
+                // the prompt is not shown, yet the cycle is still spent.
+                _uiContext.Post(_ =>
                 {
-                    if (form is FloatingPanel panel)
+                    foreach (Form form in Application.OpenForms)
                     {
-                        panel.BeginInvoke(new Action(() => panel.StartServBlinkingForMedicalEvent()));
-                        break;
+                        if (form is FloatingPanel panel)
+                        {
+                            panel.BeginInvoke(new Action(() => panel.StartServBlinkingForMedicalEvent()));
+                            break;
+                        }
                     }
-                }
+                }, null);
                 Log($"Medical event SERV prompt started: EventMed1.ogg | roll={roll} | chance=1/3");
             }
             catch (Exception ex)
