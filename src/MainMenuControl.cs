@@ -60,8 +60,8 @@ namespace MSFS2024_VIP
         }
 
         /// <summary>
-        /// Worked offsets: first = 172 - 174 = -2; second = -2 + 55 + 8 = 61; third = 124; forth =
-        /// 187; free = 250; fifth = 521 - 174 = 347.
+        /// Worked offsets: first = 172 - 174 = -2; second = -2 + 55 + 8 = 61; third = 124; fourth =
+        /// 187; free = 250; finishFlight = 521 - 174 = 347.
         /// </summary>
         private void InitializeLayout()
         {
@@ -69,16 +69,16 @@ namespace MSFS2024_VIP
             const int first = RegularTopOnForm - ControlTopOnForm;
             const int second = first + MenuButtonHeight + ButtonSpacing;
             const int third = second + MenuButtonHeight + ButtonSpacing;
-            const int forth = third + MenuButtonHeight + ButtonSpacing;
-            const int free = forth + MenuButtonHeight + ButtonSpacing;
-            const int fifth = FinishFlightTopOnForm - ControlTopOnForm;
+            const int fourth = third + MenuButtonHeight + ButtonSpacing;
+            const int free = fourth + MenuButtonHeight + ButtonSpacing;
+            const int finishFlight = FinishFlightTopOnForm - ControlTopOnForm;
 
             btnRegular.Location = new Point(x, first);
             btnCharter.Location = new Point(x, second);
             btnSanitary.Location = new Point(x, third);
-            btnCargo.Location = new Point(x, forth);
+            btnCargo.Location = new Point(x, fourth);
             btnFree.Location = new Point(x, free);
-            btnFinishFlight.Location = new Point(25, fifth);
+            btnFinishFlight.Location = new Point(25, finishFlight);
         }
 
         private static PictureBox CreateMenuButton(Size size, EventHandler clickHandler)
@@ -376,7 +376,6 @@ namespace MSFS2024_VIP
 
         private static bool IsMissionTypeInDevelopment(string missionType)
         {
-            ServiceTypeHelper.NormalizeMissionType(missionType);
             return false;
         }
 
