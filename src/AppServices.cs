@@ -7,6 +7,7 @@ using System.Windows.Forms;
 using System.Text;
 using Microsoft.FlightSimulator.SimConnect;
 using NAudio.Wave;
+using NAudio.Wave.SampleProviders;
 
 namespace MSFS2024_VIP
 {
@@ -777,9 +778,9 @@ namespace MSFS2024_VIP
     public static class ATCRadioService
     {
         private static readonly object Sync = new object();
-        private static NAudio.Wave.IWavePlayer? _output;
-        private static NAudio.Wave.MediaFoundationReader? _reader;
-        private static NAudio.Wave.SampleProviders.VolumeSampleProvider? _volumeProvider;
+        private static IWavePlayer? _output;
+        private static MediaFoundationReader? _reader;
+        private static VolumeSampleProvider? _volumeProvider;
         private static bool _isPlaying;
 
         public static bool IsPlaying
@@ -828,8 +829,8 @@ namespace MSFS2024_VIP
 
         public static void Stop()
         {
-            NAudio.Wave.IWavePlayer? output;
-            NAudio.Wave.MediaFoundationReader? reader;
+            IWavePlayer? output;
+            MediaFoundationReader? reader;
 
             lock (Sync)
             {
@@ -904,16 +905,16 @@ namespace MSFS2024_VIP
         {
             try
             {
-                var plsPath = AppAssetService.GetSoundPath(System.IO.Path.Combine("ATC", "unnt.pls"));
+                var plsPath = AppAssetService.GetSoundPath(Path.Combine("ATC", "unnt.pls"));
                 var streamUrl = ResolvePlsStreamUrl(plsPath);
                 if (string.IsNullOrWhiteSpace(streamUrl))
                 {
                     throw new InvalidOperationException("ATC stream URL not found in unnt.pls");
                 }
 
-                var reader = new NAudio.Wave.MediaFoundationReader(streamUrl);
-                var output = new NAudio.Wave.DirectSoundOut();
-                var volumeProvider = new NAudio.Wave.SampleProviders.VolumeSampleProvider(reader.ToSampleProvider())
+                var reader = new MediaFoundationReader(streamUrl);
+                var output = new DirectSoundOut();
+                var volumeProvider = new VolumeSampleProvider(reader.ToSampleProvider())
                 {
                     Volume = Math.Max(0f, Math.Min(1f, SettingsManager.Settings.ATCVolume / 100f))
                 };
@@ -951,12 +952,12 @@ namespace MSFS2024_VIP
 
         private static string ResolvePlsStreamUrl(string? plsPath)
         {
-            if (string.IsNullOrWhiteSpace(plsPath) || !System.IO.File.Exists(plsPath))
+            if (string.IsNullOrWhiteSpace(plsPath) || !File.Exists(plsPath))
             {
                 return "";
             }
 
-            foreach (var rawLine in System.IO.File.ReadAllLines(plsPath))
+            foreach (var rawLine in File.ReadAllLines(plsPath))
             {
                 var line = rawLine.Trim();
                 if (!line.StartsWith("File", StringComparison.OrdinalIgnoreCase))
