@@ -229,9 +229,8 @@ namespace MSFS2024_VIP
             string targetDir = lines[1];
             string restartExe = lines[2];
             string restartVersion = lines[3];
-            int waitPid = 0;
             // A non-numeric ID leaves 0, which skips the wait.
-            _ = int.TryParse(lines[4], out waitPid);
+            int.TryParse(lines[4], out int waitPid);
 
             // Removed before copying so the next start in this folder runs normally even if the
             // update fails.
